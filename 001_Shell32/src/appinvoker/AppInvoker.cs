@@ -244,12 +244,12 @@ namespace appinvoker
             if (!string.IsNullOrEmpty(req.userId))
             {
 
-                int launcherProcEntries = System.Diagnostics.Process.GetProcessesByName("ThickSSO.exe").Length;
-                if (launcherProcEntries > 1)
+                int launcherProcEntries = System.Diagnostics.Process.GetProcessesByName("ThickSSO").Length;
+                if (launcherProcEntries > 0)
                 {
                     if (!verifyUserIdConnect(req.userId))
                     {
-                        Process[] processes = System.Diagnostics.Process.GetProcessesByName("ThickSSO.exe");
+                        Process[] processes = System.Diagnostics.Process.GetProcessesByName("ThickSSO");
                         foreach (System.Diagnostics.Process p in processes)
                         {
                             p.Kill();
