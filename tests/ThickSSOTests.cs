@@ -13,10 +13,10 @@ namespace Tests
         {
             public readonly Process Process;
             private readonly BlockingCollection<string> lines = new BlockingCollection<string>();
+            private readonly string dir = Mono.TempDir();
 
             public Launcher(string restUrlConfig)
             {
-                string dir = Mono.TempDir();
                 foreach (string file in new[] { "ThickSSO", "ThickSSO.exe", "RestSharp.dll", "Common.Logging.dll", "Common.Logging.Core.dll", "System.Management.dll" })
                 {
                     File.Copy(Path.Combine(Mono.Dir, file), Path.Combine(dir, file));
@@ -51,6 +51,7 @@ namespace Tests
                         Process.Kill();
                     }
                 }
+                Directory.Delete(dir, true);
             }
         }
 
@@ -61,7 +62,7 @@ namespace Tests
             using (Launcher thickSSO = new Launcher("UserStoreRestUrl=\"" + userStore.Url + "\""))
             {
                 thickSSO.WaitFor("UserStore");
-                System.Threading.Thread.Sleep(1000); // the watcher starts right after the REST call
+                System.Threading.Thread.Sleep(2000); // the watcher starts right after the REST call
                 Process.Start("sleep", "1");
 
                 thickSSO.WaitFor("Process started: sleep");
