@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using Xunit;
 
 namespace Tests
@@ -79,6 +80,16 @@ namespace Tests
                 thickSSO.WaitFor("failed, try to another SecurityProtocolType");
                 Assert.EndsWith("UserStore " + userStore.Url + ": OK", thickSSO.WaitFor("UserStore"));
                 Assert.Equal("GET / ", userStore.Take());
+            }
+        }
+
+        [Fact]
+        public void RestCallRetriesWithNoWeakProtocol()
+        {
+            using (Listener userStore = new Listener { Drop = 1 })
+            {
+                ThickSSO.RestClientHelper.Execute(new RestSharp.RestClient(userStore.Url), ThickSSO.RestClientHelper.CreateRequest("", RestSharp.Method.GET));
+                Assert.Equal((SecurityProtocolType)0, ServicePointManager.SecurityProtocol & (SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls));
             }
         }
 

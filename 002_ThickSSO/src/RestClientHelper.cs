@@ -9,7 +9,7 @@ namespace ThickSSO
 	{
 		private static ILog log = LogManager.GetCurrentClassLogger();
 
-		private static SecurityProtocolType last = SecurityProtocolType.Ssl3;
+		private static SecurityProtocolType last = SecurityProtocolType.SystemDefault;
 		private static string lastHttpProxyHost = string.Empty;
 		private static int lastHttpProxyPort = 0;
 		private static WebProxy lastWebProxy = null;
@@ -33,10 +33,10 @@ namespace ThickSSO
 			IRestResponse response = client.Execute(request);
 			if (response.ErrorException != null) {
 				log.Warn("Using " + last + " access target url " + request.Resource + " failed, try to another SecurityProtocolType");
-				if (last == SecurityProtocolType.Tls) {
-					last = SecurityProtocolType.Ssl3;
+				if (last == SecurityProtocolType.Tls12) {
+					last = SecurityProtocolType.SystemDefault;
 				} else {
-					last = SecurityProtocolType.Tls;
+					last = SecurityProtocolType.Tls12;
 				}
 				ServicePointManager.SecurityProtocol = last;
 				response = client.Execute(request);
