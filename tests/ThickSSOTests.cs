@@ -93,6 +93,18 @@ namespace Tests
             }
         }
 
+        static int statusUpdates;
+        static void CountStatusUpdate(string processName) { statusUpdates++; }
+
+        [Fact]
+        public void DetachedStatusHandlerIsNotCalled()
+        {
+            ThickSSO.SSOProcessHandler.Attach(CountStatusUpdate);
+            ThickSSO.SSOProcessHandler.Detach(CountStatusUpdate);
+            new ThickSSO.SSOProcessHandler().process();
+            Assert.Equal(0, statusUpdates);
+        }
+
         [Fact]
         public void RestCallGoesThroughTheCustomProxy()
         {

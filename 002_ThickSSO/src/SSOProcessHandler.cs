@@ -8,12 +8,12 @@ namespace ThickSSO
 
 		public static void Attach(StatusUpdate su)
 		{
-			SSOProcessHandler.OnStatusUpdate += su.Invoke;
+			SSOProcessHandler.OnStatusUpdate += su;
 		}
 
 		public static void Detach(StatusUpdate su)
 		{
-			SSOProcessHandler.OnStatusUpdate -= su.Invoke;
+			SSOProcessHandler.OnStatusUpdate -= su;
 		}
 
 		public void setProcessName(string processName)
