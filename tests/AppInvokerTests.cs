@@ -27,9 +27,12 @@ namespace Tests
             string work = Mono.TempDir(), bin = Mono.TempDir();
             File.WriteAllText(Path.Combine(work, "sc.exe"), "");
             File.WriteAllText(Path.Combine(bin, "notepad.exe"), "");
+            string startMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Microsoft/Windows/Start Menu/Programs");
+            Directory.CreateDirectory(startMenu);
 
             string output = Mono.Run("-test", work, "/nowhere;" + bin);
 
+            Assert.Contains("check : " + startMenu + ", 0\n", output);
             Assert.Contains("notepad: " + bin + "/notepad.exe\n", output);
             Assert.Contains("sc: sc.exe\n", output);
             Assert.Contains("Winamp: \n", output);

@@ -407,7 +407,7 @@ namespace appinvoker
         {
             String userDesktop = System.Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
             String desktop = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory);
-            String startMenu = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/Start Menu/Programs";
+            String startMenu = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/Microsoft/Windows/Start Menu/Programs";
             String[] dirs = { userDesktop , desktop, startMenu };
             
                        
