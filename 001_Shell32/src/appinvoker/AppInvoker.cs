@@ -111,11 +111,11 @@ namespace appinvoker
                 HttpResponseMessage response = httpClient.PostAsync(req.responseUrl, formContent).Result;
                 if (response.IsSuccessStatusCode)
                 {
-                    Console.WriteLine(response.Content);
+                    Console.WriteLine(response.Content.ReadAsStringAsync().Result);
                 }
                 else
                 {
-                    Console.WriteLine("Could not connect to: " + response.Content);
+                    Console.WriteLine("Could not connect to: " + response.Content.ReadAsStringAsync().Result);
                 }
             }
             catch(Exception e)
