@@ -1,10 +1,10 @@
 // Stand-in for System.Management: WMI is a Windows service that does not exist here.
 // Only what ThickSSO calls. Between Start and Stop the watcher looks at this machine's processes
 // about twice a second and raises EventArrived once for each process that started since,
-// its name under "ProcessName", as a Win32_ProcessStartTrace event would.
+// its name under "ProcessName", as a Win32_ProcessStartTrace event would. A process that was new
+// at the last look and has another name now (a child seen between fork and exec) counts again.
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
 using System.Threading;
 
 namespace System.Management
@@ -33,10 +33,11 @@ namespace System.Management
 		public ManagementBaseObject NewEvent { get; } = new ManagementBaseObject();
 	}
 
-	public class ManagementEventWatcher
+	public class ManagementEventWatcher : IDisposable
 	{
 		private Timer timer;
-		private HashSet<int> known;
+		private Dictionary<int, string> known;
+		private HashSet<int> fresh;
 
 		public event EventArrivedEventHandler EventArrived;
 
@@ -46,7 +47,8 @@ namespace System.Management
 
 		public void Start()
 		{
-			known = new HashSet<int>(Process.GetProcesses().Select(p => p.Id));
+			known = null;
+			Poll(null);
 			timer = new Timer(Poll, null, 500, 500);
 		}
 
@@ -56,30 +58,43 @@ namespace System.Management
 			timer = null;
 		}
 
+		public void Dispose()
+		{
+			Stop();
+		}
+
 		private void Poll(object state)
 		{
 			lock (this)
 			{
-				HashSet<int> now = new HashSet<int>();
+				Dictionary<int, string> now = new Dictionary<int, string>();
+				HashSet<int> started = new HashSet<int>();
 				foreach (Process p in Process.GetProcesses())
 				{
-					now.Add(p.Id);
-					if (known.Contains(p.Id))
-					{
-						continue;
-					}
-					EventArrivedEventArgs e = new EventArrivedEventArgs();
+					string name, before;
 					try
 					{
-						e.NewEvent.Properties["ProcessName"] = new PropertyData { Value = p.ProcessName };
+						name = p.ProcessName;
 					}
 					catch (InvalidOperationException)
 					{
 						continue; // ended before its name could be read
 					}
+					now[p.Id] = name;
+					if (known == null || (known.TryGetValue(p.Id, out before) && (before == name || !fresh.Contains(p.Id))))
+					{
+						continue;
+					}
+					if (!known.ContainsKey(p.Id))
+					{
+						started.Add(p.Id);
+					}
+					EventArrivedEventArgs e = new EventArrivedEventArgs();
+					e.NewEvent.Properties["ProcessName"] = new PropertyData { Value = name };
 					EventArrived?.Invoke(this, e);
 				}
 				known = now;
+				fresh = started;
 			}
 		}
 	}
