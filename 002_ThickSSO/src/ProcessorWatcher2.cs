@@ -41,6 +41,7 @@ namespace ThickSSO
 		public void Dispose()
 		{
 			Stop();
+			startWatcher.Dispose();
 		}
 
 		public static void StartWatch_EventArrived(object sender, EventArrivedEventArgs e)
