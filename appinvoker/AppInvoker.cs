@@ -90,8 +90,7 @@ namespace appinvoker
                 {
                     using (FileStream fileStream = System.IO.File.OpenRead(fileParamPath))
                     {
-                        IdentitySettings IdentityParameters = new IdentitySettings();
-                        IdentityParameters = ParseFromStream(fileStream);
+                        IdentitySettings IdentityParameters = ParseFromStream(fileStream);
 
                         if (IdentityParameters.HttpProxyStyle == 1)
                         {
@@ -304,8 +303,7 @@ namespace appinvoker
             {
                 using (FileStream fileStream = System.IO.File.OpenRead(fileParamPath))
                 {
-                    IdentitySettings IdentityParameters = new IdentitySettings();
-                    IdentityParameters = ParseFromStream(fileStream);
+                    IdentitySettings IdentityParameters = ParseFromStream(fileStream);
 
                     if (!string.IsNullOrEmpty(IdentityParameters.IdUser))
                     {
@@ -425,11 +423,10 @@ namespace appinvoker
                 bool makeTempFile = true;
 
                 foreach (String linkFile in matchingFileNames) {
-                    Shell32.ShellLinkObject il = getShortcut(linkFile, makeTempFile);
-                    if (il != null && il.Path != null)
+                    Shell32.ShellLinkObject shortcut = getShortcut(linkFile, makeTempFile);
+                    if (shortcut != null && shortcut.Path != null)
                     {
-                        String p = il.Path;
-                        return (p);
+                        return (shortcut.Path);
                     }
 
                     makeTempFile = false;
